@@ -1,0 +1,18 @@
+using System.Collections.Generic;
+
+namespace Plugin.App.Extensions;
+
+public static class DictionaryExtension
+{
+    public static void AddRange<TKey, TValue>(
+        this IDictionary<TKey, TValue> destination,
+        IDictionary<TKey, TValue> source)
+    {
+        if (destination == null)
+            destination = new Dictionary<TKey, TValue>();
+
+        foreach (var pair in source)
+            destination[pair.Key] = pair.Value;
+    }
+
+}

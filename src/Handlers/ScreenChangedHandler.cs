@@ -1,0 +1,57 @@
+using Newtonsoft.Json;
+using Plugin.App.Interfaces;
+using Plugin.Sdk.Attributes;
+using Plugin.Sdk.Interfaces;
+using Resto.Front.Api;
+using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.OperationContexts;
+using Resto.Front.Api.UI;
+using Serilog;
+using System;
+using System.Linq;
+using System.Reactive.Disposables;
+
+namespace Plugin.App.Handlers
+{
+    [Precreation]
+    public class ScreenChangedHandler : IEventsHandler, IDisposable
+    {
+        private readonly ILogger _logger;
+        private readonly IMarketingService _marketingService;
+        private readonly IExternalDataService _dataService;
+
+        private readonly CompositeDisposable _disposable = new ();
+
+        public ScreenChangedHandler(ILogger logger, INotificationService notificationService, IMarketingService marketingService, IExternalDataService dataService)
+        {
+            _logger = logger;
+            _marketingService = marketingService;
+            _dataService = dataService;
+
+            notificationService.NavigatingToPaymentScreen.Subscribe(NavigateHande).DisposeWith(_disposable);
+        }
+
+        private void NavigateHande((IOrder order, Resto.Front.Api.Data.Organization.IPointOfSale pointOfSale, IOperationService operationService, IViewManager viewManager, INavigatingToPaymentScreenOperationContext context)args)
+        {
+            try
+            {
+                var marketingCampaign =  _marketingService.GetMarketingCampaign(args.order);
+                if (marketingCampaign != null)
+                {
+                    var availableCompaignIdsJson = JsonConvert.SerializeObject(marketingCampaign.Select(s => s.Id).ToArray());
+                    _dataService.SetOrderExternalData("MarketingCampaignExtData", availableCompaignIdsJson, args.order);
+                }
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex, "[{class}.{method}]: {exMsg}", nameof(ScreenChangedHandler), nameof(NavigateHande), ex.Message);
+            }
+        }
+
+
+        public void Dispose()
+        {
+            _disposable.Dispose();
+        }
+    }
+}
