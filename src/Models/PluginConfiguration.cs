@@ -1,6 +1,6 @@
 using System;
 
-namespace Plugin.App.Models;
+namespace Plugin.App.Models.Client;
 
 public class PluginConfiguration
 {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Collections.ObjectModel;
 using System.Linq;
-using System.Plugin.App.Enums;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Text;

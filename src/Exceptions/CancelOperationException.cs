@@ -1,0 +1,10 @@
+using System;
+
+namespace Plugin.App.Exceptions;
+
+public class CancelOperationException : Exception
+{
+    public CancelOperationException(string message) : base(message)
+    {
+    }
+}
