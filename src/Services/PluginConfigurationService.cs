@@ -17,6 +17,12 @@ namespace Plugin.App.Services
         private GeneralTerminalInfo _terminalInfo;
         private IOperationService _operationService;
 
+        public PluginConfigurationService(IOperationService operationService, GeneralTerminalInfo terminalInfo)
+        {
+            _operationService = operationService;
+            _terminalInfo = terminalInfo;
+        }
+
         protected override string ConfigFileName => @"coupon_service_conf.json";
 
         /// <summary>
