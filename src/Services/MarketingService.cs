@@ -304,26 +304,26 @@ namespace Plugin.App.Services
 
         /// <summary>
         /// Fetches a coupon from the sync service and throws EntityException when its status is
-        /// NotActive, Expired or Redeemed. Any other status passes. Callers rely on this to refuse
-        /// such coupons before they change any order.
+        /// NotActive, Expired or Redeemed. Any other status passes, and an unknown number gives null.
+        /// Callers rely on this to refuse such coupons before they change any order.
         /// </summary>
         private Coupon GetCoupon(string couponNumber)
         {
             var coupon = _syncService.GetCoupon(couponNumber);
 
-            if (coupon.Status == CouponStatus.NotActive)
+            if (coupon?.Status == CouponStatus.NotActive)
             {
                 throw new EntityException($"The Coupon {coupon.Number} is not active.");
             }
 
-            if (coupon.Status == CouponStatus.Expired)
+            if (coupon?.Status == CouponStatus.Expired)
             {
                 // The reported expiry is the creation time plus one day. For example, a coupon
                 // created at 10:00 reports an expiry of 10:00 on the following day.
                 throw new EntityException($"The Coupon {coupon.Number} expired at {coupon.CreateAt.AddDays(1)}.");
             }
 
-            if (coupon.Status == CouponStatus.Redeemed)
+            if (coupon?.Status == CouponStatus.Redeemed)
             {
                 throw new EntityException($"The Coupon {coupon.Number} coupon was fully redeemed.");
             }

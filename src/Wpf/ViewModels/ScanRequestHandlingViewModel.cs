@@ -76,6 +76,7 @@ namespace Plugin.App.Wpf.ViewModels
             {
                 Dispatcher?.Invoke(() =>
                                    {
+                                       (HostScreen as AppRouterScreen)?.View.Close();
                                    });
             }
             catch (Exception e)
