@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
+using System.Reactive.Subjects;
+using System.Threading;
+using System.Windows.Input;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Plugin.App.Enums;
@@ -10,9 +12,10 @@ using Plugin.App.Interfaces;
 using Plugin.App.Models.Client;
 using Plugin.App.Models.Sync;
 using Plugin.App.Services;
+using Plugin.App.Wpf.ViewModels;
+using Plugin.Sdk.Services;
 using Plugin.Sdk.Interfaces;
 using Plugin.Sdk.Models;
-using RabbitMQ.Client;
 using Resto.Front.Api;
 using Xunit;
 
@@ -21,29 +24,11 @@ namespace Plugin.Tests
     /// <summary>The jobs, each run through the plug-in as the host stand-in creates it.</summary>
     public class JobTests
     {
-        private static CreateCouponRequest Request(string number, Guid campaign, int available) => new()
-        {
-            Number = number,
-            IssuedOrderNumber = "1",
-            Campaigns = new List<Campaign> { new() { ActionId = campaign, AvailableCount = available } }
-        };
-
-        private static void PutCouponResult(Pos pos, string number, int drinks)
-        {
-            var result = new AddPositionResult
-            {
-                CouponNumber = number,
-                UsageAmount = drinks,
-                Entities = new List<Position> { new() { MarketingCampaignId = Pos.BurgerDrinks, Sku = "300", SelectedCount = drinks } }
-            };
-            pos.Resolve<IExternalDataService>().SetOrderExternalData("CouponExtData", JsonConvert.SerializeObject(result), pos.Host.Current);
-        }
-
         [Fact]
         public void Start_stores_the_service_coupons_and_campaigns_in_coupon_db()
         {
             using var pos = new Pos(startHost: false);
-            var coupon = pos.Service.Issue(Request("CPN-START", Pos.CoffeeRefill, 1));
+            var coupon = pos.Issue("CPN-START", Pos.CoffeeRefill, 1);
 
             pos.StartHost();
 
@@ -57,25 +42,15 @@ namespace Plugin.Tests
         {
             using var pos = new Pos();
             var store = pos.Resolve<IStorageService>();
-            using var connection = new ConnectionFactory { HostName = "127.0.0.1", UserName = "guest", Password = "guest" }.CreateConnection();
-            using var channel = connection.CreateModel();
-            void Publish<T>(string type, SyncEvent @event, T entity)
-            {
-                var properties = channel.CreateBasicProperties();
-                properties.Type = type;
-                var body = JsonConvert.SerializeObject(new SyncExternalCommand<T> { Event = @event, Entity = entity });
-                channel.BasicPublish("marketing.events", $"route.id.{pos.Configuration.SalePointId}", properties, Encoding.UTF8.GetBytes(body));
-            }
-
             var coupon = new Coupon { Id = Guid.NewGuid(), Number = "CPN-BUS", Status = CouponStatus.Issued, Campaigns = new List<CouponCampaign>() };
-            Publish("SyncExternalCommandCouponV2", SyncEvent.Create, coupon);
+            pos.Publish("SyncExternalCommandCouponV2", SyncEvent.Create, coupon);
             Pos.WaitFor(() => store.Coupons.FindById(coupon.Id) != null);
-            Publish("SyncExternalCommandCouponV2", SyncEvent.Delete, coupon);
+            pos.Publish("SyncExternalCommandCouponV2", SyncEvent.Delete, coupon);
             Pos.WaitFor(() => store.Coupons.FindById(coupon.Id) == null);
 
             var campaign = store.Campaigns.FindById(Pos.CoffeeRefill);
             campaign.Name = "Coffee refill, renamed";
-            Publish("SyncExternalCommandMarketingCampaignResponse", SyncEvent.Update, campaign);
+            pos.Publish("SyncExternalCommandMarketingCampaignResponse", SyncEvent.Update, campaign);
             Pos.WaitFor(() => store.Campaigns.FindById(Pos.CoffeeRefill).Name == "Coffee refill, renamed");
         }
 
@@ -112,9 +87,9 @@ namespace Plugin.Tests
         public void Sale_cheque_of_an_order_holding_a_coupon_result_reports_the_usage()
         {
             using var pos = new Pos();
-            var coupon = pos.Service.Issue(Request("CPN-USE", Pos.BurgerDrinks, 2));
+            var coupon = pos.Issue("CPN-USE", Pos.BurgerDrinks, 2);
             pos.Run("order 200=1 300=1");
-            PutCouponResult(pos, "CPN-USE", 1);
+            pos.PutCouponResult("CPN-USE", 1);
 
             pos.Run("pay");
 
@@ -126,10 +101,10 @@ namespace Plugin.Tests
         public void Refund_cheque_of_such_an_order_sends_the_refund()
         {
             using var pos = new Pos();
-            var coupon = pos.Service.Issue(Request("CPN-REFUND", Pos.BurgerDrinks, 2));
+            var coupon = pos.Issue("CPN-REFUND", Pos.BurgerDrinks, 2);
             coupon.Usage(new UsageCoupon { MarketingCampaignId = Pos.BurgerDrinks, UsageCount = 1, UsageOrderNumber = "1" });
             pos.Run("order 300=1");
-            PutCouponResult(pos, "CPN-REFUND", 1);
+            pos.PutCouponResult("CPN-REFUND", 1);
 
             pos.Run("refund");
 
@@ -153,6 +128,77 @@ namespace Plugin.Tests
 
             Pos.WaitFor(() => pos.Service.Coupons.Any(c => c.Number == number), 30);
             Pos.WaitFor(() => !pos.Resolve<IStorageService>().Queue.FindAll().Any());
+        }
+
+        [Fact]
+        public void Scanning_a_coupon_opens_the_add_position_dialog_and_stores_the_choice_on_the_order()
+        {
+            using var pos = new Pos();
+            pos.Issue("CPN-SCAN", Pos.BurgerDrinks, 2);
+            pos.Run("order 200=1");
+            AddedProductToOrderViewModel dialog = null;
+            pos.OnDialog(viewModel =>
+            {
+                dialog = (AddedProductToOrderViewModel)viewModel;
+                dialog.CouponDetails.Single().PositionList.Single(p => p.Sku == "301").SelectedCount = 2;
+                ((ICommand)dialog.ApplyCommand).Execute(null);
+            });
+
+            pos.Run("scan cpn::cpn-scan");
+
+            Assert.Equal(new[] { "Lemonade", "Iced tea" }, dialog.CouponDetails.Single().PositionList.Select(p => p.Name));
+            var order = pos.Host.Current;
+            Assert.Equal("refill", order.Items.Single(i => i.Product.Number == "301" && i.Amount == 2).Comment);
+            Assert.Equal("{\"coupon\":\"CPN-SCAN\",\"items_qty\":2}", order.ExternalData["refill_data"]);
+            var result = JsonConvert.DeserializeObject<AddPositionResult>(order.ExternalData["CouponExtData"]);
+            Assert.Equal(("CPN-SCAN", Pos.BurgerDrinks, 2), (result.CouponNumber, result.Entities.Single().MarketingCampaignId, result.Entities.Single().SelectedCount));
+        }
+
+        [Fact]
+        public void Scan_coupon_button_takes_the_code_from_the_scan_dialogs()
+        {
+            using var pos = new Pos();
+            pos.Issue("CPN-BUTTON", Pos.BurgerDrinks, 2);
+            pos.Run("order 200=1");
+            var dialogs = new List<object>();
+            pos.OnDialog(viewModel =>
+            {
+                dialogs.Add(viewModel);
+                if (viewModel is ScanHandlingViewModel)
+                    ((ISubject<string>)pos.Host.BarcodeScanned).OnNext("cpn::CPN-BUTTON");
+            });
+
+            pos.Run("button Scan coupon");
+
+            Assert.Equal(new[] { typeof(ScanRequestHandlingViewModel), typeof(ScanHandlingViewModel), typeof(AddedProductToOrderViewModel) },
+                dialogs.Select(d => d.GetType()));
+            Assert.Contains("CPN-BUTTON", pos.Host.Current.ExternalData["CouponExtData"]);
+        }
+
+        [Fact]
+        public void Configuration_button_shows_the_address_and_saved_settings_reach_the_service_client_and_sync()
+        {
+            using var pos = new Pos();
+            ConfigurationPluginViewModel dialog = null;
+            pos.OnDialog(viewModel => dialog = (ConfigurationPluginViewModel)viewModel);
+            pos.Run("button [Coupon service] Configuration");
+            Assert.Equal(pos.Configuration.HostName, dialog.Address);
+
+            pos.Configuration.TerminalId = Guid.NewGuid();
+            pos.Configuration.SalePointId = Guid.NewGuid();
+            pos.Resolve<RemoteConfigurationService<PluginConfiguration>>().Save(pos.Configuration);
+
+            var coupon = new Coupon { Id = Guid.NewGuid(), Number = "CPN-MOVED", Status = CouponStatus.Issued, Campaigns = new List<CouponCampaign>() };
+            Pos.WaitFor(() =>
+            {
+                pos.Publish("SyncExternalCommandCouponV2", SyncEvent.Create, coupon);
+                Thread.Sleep(200);
+                return pos.Resolve<IStorageService>().Coupons.FindById(coupon.Id) != null;
+            });
+            pos.Run("order 100=2");
+            pos.Run("payment");
+            var number = Regex.Match(pos.Run("pay"), @">cpn::(CPN-[0-9A-Z]+)<").Groups[1].Value;
+            Assert.Equal(pos.Configuration.TerminalId, pos.ServiceCoupon(number).TerminalId);
         }
 
         [Fact]

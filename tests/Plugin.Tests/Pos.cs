@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Autofac;
 using CouponServer;
@@ -11,8 +13,14 @@ using LazyCache;
 using LazyCache.Providers;
 using Microsoft.Extensions.Caching.Memory;
 using Newtonsoft.Json;
+using Plugin.App.Enums;
 using Plugin.App.Interfaces;
 using Plugin.App.Models.Client;
+using Plugin.App.Models.Sync;
+using Plugin.Sdk.Interfaces;
+using Plugin.Sdk.Wpf;
+using Plugin.Sdk.Wpf.Interfaces;
+using RabbitMQ.Client;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -88,6 +96,46 @@ namespace Plugin.Tests
         public string Output
         {
             get { lock (_synchronizedConsole) return _console.ToString(); }
+        }
+
+        /// <summary>Acts on each dialog the plug-in shows while it is open, as the cashier would.</summary>
+        public void OnDialog(Action<object> cashier) => ((DialogService)Resolve<IDialogService>()).Shown += cashier;
+
+        /// <summary>Publishes a sync message on the plug-in's exchange, as the coupon service does.</summary>
+        public void Publish<T>(string type, SyncEvent @event, T entity)
+        {
+            using var connection = new ConnectionFactory { HostName = "127.0.0.1", UserName = "guest", Password = "guest" }.CreateConnection();
+            using var channel = connection.CreateModel();
+            var properties = channel.CreateBasicProperties();
+            properties.Type = type;
+            var body = JsonConvert.SerializeObject(new SyncExternalCommand<T> { Event = @event, Entity = entity });
+            channel.BasicPublish("marketing.events", $"route.id.{Configuration.SalePointId}", properties, Encoding.UTF8.GetBytes(body));
+        }
+
+        /// <summary>Publishes a campaign and waits until the plug-in holds it.</summary>
+        public void PublishCampaign(MarketingCampaign campaign)
+        {
+            Publish("SyncExternalCommandMarketingCampaignResponse", SyncEvent.Update, campaign);
+            WaitFor(() => Resolve<ISyncService>().MarketingCampaigns.Any(c => c.Id == campaign.Id && c.Name == campaign.Name && c.IsActive == campaign.IsActive));
+        }
+
+        public Coupon Issue(string number, Guid campaign, int available) => Service.Issue(new CreateCouponRequest
+        {
+            Number = number,
+            IssuedOrderNumber = "1",
+            Campaigns = new List<Campaign> { new() { ActionId = campaign, AvailableCount = available } }
+        });
+
+        /// <summary>Puts on the current order what the add-position dialog leaves there: drinks of the burger campaign.</summary>
+        public void PutCouponResult(string number, int drinks)
+        {
+            var result = new AddPositionResult
+            {
+                CouponNumber = number,
+                UsageAmount = drinks,
+                Entities = new List<Position> { new() { MarketingCampaignId = BurgerDrinks, Sku = "300", SelectedCount = drinks } }
+            };
+            Resolve<IExternalDataService>().SetOrderExternalData("CouponExtData", JsonConvert.SerializeObject(result), Host.Current);
         }
 
         public Coupon ServiceCoupon(string number) => Service.Coupons.Single(c => c.Number == number);
