@@ -44,12 +44,13 @@ namespace Plugin.Sdk
             builder.RegisterInstance<IGeneralConstantsService>(new TConstants());
             builder.Register(c => operations.Authenticate(c.Resolve<IGeneralConstantsService>().IikoUserPin)).As<ICredentials>().SingleInstance();
             builder.RegisterInstance(GetLoggerConfiguration().WriteTo.Console().CreateLogger()).As<ILogger>();
-            builder.Register(_ => new GeneralTerminalInfo
+            var terminal = operations.GetHostTerminal();
+            builder.RegisterInstance(new GeneralTerminalInfo
             {
                 RestaurantDepartmentId = operations.GetHostRestaurant().DepartmentId,
-                TerminalsGroupId = operations.GetHostTerminal().GroupId,
-                TerminalId = operations.GetHostTerminal().Id,
-            }).SingleInstance();
+                TerminalsGroupId = terminal.GroupId,
+                TerminalId = terminal.Id,
+            });
             builder.RegisterType<ExternalDataService>().As<IExternalDataService>().SingleInstance();
             builder.RegisterType<AssortmentService>().As<IAssortmentService>().SingleInstance();
             builder.RegisterType<DialogService>().As<IDialogService>().SingleInstance();
