@@ -170,11 +170,17 @@ namespace CouponServer
             return coupon;
         }
 
-        /// <summary>Applies every usage to a copy, so that a refused one leaves the coupon as it was.</summary>
-        private (int, object) Use(Guid id, List<UpdateCouponRequest> usages)
+        /// <summary>Changes a copy of the coupon, so that a refused change leaves it as it was.</summary>
+        private (int, object) Change(Guid id, Action<Coupon> change)
         {
             if (!_coupons.TryGetValue(id, out var stored)) return Found(null, id);
             var coupon = JsonConvert.DeserializeObject<Coupon>(JsonConvert.SerializeObject(stored));
+            change(coupon);
+            return (200, _coupons[id] = coupon);
+        }
+
+        private (int, object) Use(Guid id, List<UpdateCouponRequest> usages) => Change(id, coupon =>
+        {
             foreach (var usage in usages)
             {
                 coupon.Usage(new UsageCoupon
@@ -185,14 +191,10 @@ namespace CouponServer
                     UsageOrderNumber = usage.UsageOrderNumber,
                 });
             }
+        });
 
-            return (200, _coupons[id] = coupon);
-        }
-
-        private (int, object) Refund(Guid id, List<RefundCouponRequest> refunds)
+        private (int, object) Refund(Guid id, List<RefundCouponRequest> refunds) => Change(id, coupon =>
         {
-            if (!_coupons.TryGetValue(id, out var stored)) return Found(null, id);
-            var coupon = JsonConvert.DeserializeObject<Coupon>(JsonConvert.SerializeObject(stored));
             foreach (var refund in refunds)
             {
                 var campaign = coupon.Campaigns.FirstOrDefault(c => c.MarketingCampaignId == refund.MarketingCampaignId)
@@ -204,7 +206,6 @@ namespace CouponServer
             coupon.Status = used == 0 ? CouponStatus.Issued
                 : used < coupon.Campaigns.Sum(c => c.AvailableUsages) ? CouponStatus.PartiallyRedeemed
                 : CouponStatus.Redeemed;
-            return (200, _coupons[id] = coupon);
-        }
+        });
     }
 }
