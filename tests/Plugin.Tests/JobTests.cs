@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reactive.Subjects;
 using System.Threading;
 using System.Windows.Input;
-using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Plugin.App.Enums;
 using Plugin.App.Interfaces;
@@ -76,7 +75,7 @@ namespace Plugin.Tests
             var receipt = pos.Run("pay");
 
             Assert.Contains("Two cappuccinos earn a free filter coffee. Valid until", receipt);
-            var number = Regex.Match(receipt, @">cpn::(CPN-[0-9A-Z]+)</qrcode>").Groups[1].Value;
+            var number = Pos.QrCode(receipt);
             var coupon = pos.ServiceCoupon(number);
             Assert.Equal(CouponStatus.Issued, coupon.Status);
             Assert.Equal(Pos.CoffeeRefill, coupon.Campaigns.Single().MarketingCampaignId);
@@ -87,7 +86,7 @@ namespace Plugin.Tests
         public void Sale_cheque_of_an_order_holding_a_coupon_result_reports_the_usage()
         {
             using var pos = new Pos();
-            var coupon = pos.Issue("CPN-USE", Pos.BurgerDrinks, 2);
+            pos.Issue("CPN-USE", Pos.BurgerDrinks, 2);
             pos.Run("order 200=1 300=1");
             pos.PutCouponResult("CPN-USE", 1);
 
@@ -119,7 +118,7 @@ namespace Plugin.Tests
             pos.Service.Stop();
             pos.Run("order 100=2");
             pos.Run("payment");
-            var number = Regex.Match(pos.Run("pay"), @">cpn::(CPN-[0-9A-Z]+)<").Groups[1].Value;
+            var number = Pos.QrCode(pos.Run("pay"));
             Assert.Single(pos.Resolve<IStorageService>().Queue.FindAll());
 
             pos.Host.Dispose();
@@ -197,7 +196,7 @@ namespace Plugin.Tests
             });
             pos.Run("order 100=2");
             pos.Run("payment");
-            var number = Regex.Match(pos.Run("pay"), @">cpn::(CPN-[0-9A-Z]+)<").Groups[1].Value;
+            var number = Pos.QrCode(pos.Run("pay"));
             Assert.Equal(pos.Configuration.TerminalId, pos.ServiceCoupon(number).TerminalId);
         }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.Windows.Input;
 using Newtonsoft.Json;
 using Plugin.App.Enums;
@@ -17,8 +16,6 @@ namespace Plugin.Tests
     /// <summary>The rules, branches and error paths the jobs rest on, through the plug-in in the host stand-in.</summary>
     public class PluginRuleTests
     {
-        private static string QrCode(string receipt) => Regex.Match(receipt, @">cpn::([0-9A-Z-]+)</qrcode>").Groups[1].Value;
-
         private static MarketingCampaign Campaign(string name, string trigger, string redeem) => new()
         {
             Id = Guid.NewGuid(),
@@ -56,8 +53,8 @@ namespace Plugin.Tests
 
             pos.Run("order 100=2");
             pos.Run("payment");
-            var number = QrCode(pos.Run("pay"));
-            Assert.Equal(number, QrCode(pos.Run("pay")));
+            var number = Pos.QrCode(pos.Run("pay"));
+            Assert.Equal(number, Pos.QrCode(pos.Run("pay")));
             Assert.Equal(number, pos.Service.Coupons.Single().Number);
 
             var coffee = pos.Resolve<IStorageService>().Campaigns.FindById(Pos.CoffeeRefill);

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Autofac;
 using CouponServer;
@@ -137,6 +138,9 @@ namespace Plugin.Tests
             };
             Resolve<IExternalDataService>().SetOrderExternalData("CouponExtData", JsonConvert.SerializeObject(result), Host.Current);
         }
+
+        /// <summary>The coupon number in a receipt's QR code, or "" when it has none.</summary>
+        public static string QrCode(string receipt) => Regex.Match(receipt, @">cpn::(CPN-[0-9A-Z]+)</qrcode>").Groups[1].Value;
 
         public Coupon ServiceCoupon(string number) => Service.Coupons.Single(c => c.Number == number);
 
