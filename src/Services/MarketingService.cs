@@ -375,8 +375,9 @@ namespace Plugin.App.Services
                     coupon);
 
                 // Builds one CouponDetail per campaign attached to the coupon, each holding the
-                // refill products found in this restaurant.
-                var redeemList = coupon.Campaigns.Select(GetPositionList).ToList();
+                // refill products found in this restaurant. An unknown or inactive campaign gives
+                // no CouponDetail.
+                var redeemList = coupon.Campaigns.Select(GetPositionList).Where(x => x != null).ToList();
 
                 // When no campaign has a product available here, the message lists the active
                 // campaigns' redeem SKUs that were not found. Since every list is empty, that is
@@ -469,7 +470,7 @@ namespace Plugin.App.Services
         }
         
         /// <summary>
-        /// Decides which campaigns an order earns. Campaigns are tried newest first, and each one
+        /// Decides which active campaigns an order earns. Campaigns are tried newest first, and each one
         /// that fits consumes its trigger quantities, so the same items never count toward two
         /// campaigns. Returns null, not an empty list, when nothing fits.
         /// </summary>
@@ -487,7 +488,7 @@ namespace Plugin.App.Services
             var orderPositionList = new Dictionary<string, int>(currentPositionList);
             var marketingList = new List<MarketingCampaign>();
 
-            foreach (var marketingCampaign in _syncService.MarketingCampaigns.OrderByDescending(x=>x.CreateAt))
+            foreach (var marketingCampaign in _syncService.MarketingCampaigns.Where(x => x.IsActive).OrderByDescending(x=>x.CreateAt))
             {
                 var isFit = true;
 
