@@ -81,6 +81,7 @@ namespace Plugin.App.Services
         private readonly ReadOnlyObservableCollection<Coupon> _usingCoupons;
 
         private ConcurrentQueue<QueueItem> _errorQueue = new ();
+        private readonly SerialDisposable _errorQueueSubscription = new ();
 
         public SyncService(
             ILogger logger,
@@ -216,13 +217,12 @@ namespace Plugin.App.Services
 
         private void ErrorQueueCollectionHandle(TimeSpan period)
         {
-            Observable.Interval(period)
+            _errorQueueSubscription.Disposable = Observable.Interval(period)
                 .Subscribe(SendErrorEvent,
                     ex =>
                     {
                         _logger.WithoutSentry().Error(ex, "[{method}] Send error event stream failed", nameof(ErrorQueueCollectionHandle));
-                    })
-                .DisposeWith(_disposables);
+                    });
         }
 
         private void SendErrorEvent(long l)
@@ -460,7 +460,7 @@ namespace Plugin.App.Services
             var campaigns = _db.Campaigns.FindAll();
             _marketingCampaignSourceCache.AddOrUpdate(campaigns);
 
-            foreach (var queueItem in _db.Queue.FindAll().OrderBy(x => x.CreatedAt))
+            foreach (var queueItem in _db.Queue.FindAll().Where(x => _errorQueue.All(q => q.Id != x.Id)).OrderBy(x => x.CreatedAt))
             {
                 _errorQueue.Enqueue(queueItem);
             }
@@ -475,7 +475,14 @@ namespace Plugin.App.Services
             {
                 Observable.StartAsync(async () =>
                 {
-                    ConnectToMq();
+                    try
+                    {
+                        ConnectToMq();
+                    }
+                    catch (Exception e)
+                    {
+                        _logger.Error(e, e.Message);
+                    }
                     await UpdateCouponsFromService(_cancellationTokenSource.Token);
                 });
 
@@ -499,7 +506,7 @@ namespace Plugin.App.Services
                             nameof(Start),
                             ex.Message);
                     })
-                .ExecuteAsync(async () =>
+                .ExecuteAsync(async _ =>
                 {
                     var data = await _couponService.GetCoupons(cancellationToken);
                     if (data.Any())
@@ -516,7 +523,7 @@ namespace Plugin.App.Services
                         _db.Campaigns.DeleteAll();
                         _marketingCampaignSourceCache.AddOrUpdate(market);
                     }
-                });
+                }, cancellationToken);
         }
 
         public void UsingCoupon(Coupon coupon, IOrder order)
@@ -660,6 +667,9 @@ namespace Plugin.App.Services
 
         public void Dispose()
         {
+            _cancellationTokenSource.Cancel();
+            _errorQueueSubscription.Dispose();
+
             if (_consumer != null)
             {
                 _consumer.Registered -= ConsumerOnRegistered;
