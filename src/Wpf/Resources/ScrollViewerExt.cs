@@ -82,6 +82,7 @@ namespace Plugin.App.Wpf.Resources
                 _downButton.Foreground = ActiveScrollButtonBrush;
             }
 
+            _autoScrollTimer?.Stop();
             _autoScrollTimer = new DispatcherTimer
             {
                 Interval = TimeSpan.FromMilliseconds(9),
@@ -93,8 +94,10 @@ namespace Plugin.App.Wpf.Resources
                 ScrollToVerticalOffset(newOffset);
             };
 
-            ScrollChanged += (_, __) => UpdateButtonStates();
-            Loaded += (_, __) => UpdateButtonStates();
+            ScrollChanged -= UpdateButtonStates;
+            ScrollChanged += UpdateButtonStates;
+            Loaded -= UpdateButtonStates;
+            Loaded += UpdateButtonStates;
         }
 
         public Brush ActiveScrollButtonBrush
@@ -168,6 +171,8 @@ namespace Plugin.App.Wpf.Resources
         {
             _autoScrollTimer.Stop();
         }
+        private void UpdateButtonStates(object sender, RoutedEventArgs e) => UpdateButtonStates();
+
         private void UpdateButtonStates()
         {
             var canScrollUp = VerticalOffset > 0;

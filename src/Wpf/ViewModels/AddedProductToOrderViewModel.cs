@@ -160,13 +160,14 @@ namespace Plugin.App.Wpf.ViewModels
                 {
                     _operationService.SubmitChanges(session, _credentials);
                 }
+
+                _result.Invoke(addPositionResult);
             }
             catch (Exception exception)
             {
                 _logger.Error(exception, "[{view}] failed add positions to order {num}", nameof(Apply),_order.Number);
+                _onError.Invoke(exception);
             }
-
-            _result.Invoke(addPositionResult);
 
             Close();
         });
@@ -247,6 +248,7 @@ namespace Plugin.App.Wpf.ViewModels
             {
                 CouponDetails.Clear();
             });
+            _disposables?.Dispose();
         }
     }
 }

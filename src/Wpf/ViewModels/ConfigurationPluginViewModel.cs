@@ -113,6 +113,7 @@ namespace Plugin.App.Wpf.ViewModels
         }
         public void Dispose()
         {
+            _disposables?.Dispose();
         }
     }
 }

@@ -42,6 +42,7 @@ namespace Plugin.App.Wpf.ViewModels
                                  {
                                      if (route is ScanHandlingViewModel)
                                      {
+                                         _subscriptionToScan?.Dispose();
                                          _subscriptionToScan = _dialogNotifyService.BarcodeScanned
                                                                                    .Where(q => !string.IsNullOrWhiteSpace( q ))
                                                                                    .Subscribe( s =>
@@ -53,7 +54,8 @@ namespace Plugin.App.Wpf.ViewModels
                                      {
                                          _subscriptionToScan?.Dispose();
                                      }
-                                 });
+                                 })
+                      .DisposeWith(_disposables);
             CloseCommand = ReactiveCommand.CreateFromObservable(CloseObservable)
                                           .DisposeWith(_disposables);
             CloseCommand.ThrownExceptions.Subscribe(CommandThrownExceptionsHandler)
