@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace Plugin.App.Extensions;
@@ -9,7 +10,7 @@ public static class DictionaryExtension
         IDictionary<TKey, TValue> source)
     {
         if (destination == null)
-            destination = new Dictionary<TKey, TValue>();
+            throw new ArgumentNullException(nameof(destination));
 
         foreach (var pair in source)
             destination[pair.Key] = pair.Value;

@@ -33,7 +33,7 @@ public static class StringHelper
         input = input.Trim();
 
         // Пытаемся распарсить как полный URL
-        if (!Uri.TryCreate(input, UriKind.Absolute, out uri))
+        if (!input.Contains("://") || !Uri.TryCreate(input, UriKind.Absolute, out uri))
         {
             // Если нет схемы — пробуем добавить https://
             if (!input.Contains("://"))

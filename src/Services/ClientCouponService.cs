@@ -47,7 +47,8 @@ public class ClientCouponService : IClientCouponService, IDisposable {
         configurationService.Changed
                             .Subscribe(conf => {
                                 InitializeHttpClient(factory, conf);
-                            });
+                            })
+                            .DisposeWith(_disposables);
     }
 
     private void InitializeHttpClient(IGenericHttpClient.Factory factory, PluginConfiguration configuration) {
@@ -167,7 +168,7 @@ public class ClientCouponService : IClientCouponService, IDisposable {
             var response = await _httpClient.ExecuteAsync<Coupon>(r => {
                                                                       r.ContentType = ContentType.NoBody;
                                                                       r.Method = HttpMethod.Get;
-                                                                      r.Path = StringHelper.FormatePath(_configuration.HostName, $"/api/v2/coupons?Number={couponNumber}", "https");
+                                                                      r.Path = StringHelper.FormatePath(_configuration.HostName, $"/api/v2/coupons?Number={Uri.EscapeDataString(couponNumber)}", "https");
                                                                       r.Headers = new Dictionary<string, object> {
                                                                                                                      {"Authorization", $"Bearer {authToken}"},
                                                                                                                      {"Request-Id", Guid.NewGuid()}
