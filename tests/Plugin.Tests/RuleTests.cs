@@ -93,6 +93,9 @@ namespace Plugin.Tests
             Assert.Equal("10.1.2.3", host);
             Assert.Equal(5080, uri.Port);
 
+            Assert.True(StringHelper.TryNormalize("coupons.example:5080", out uri, out host));
+            Assert.Equal(("coupons.example", 5080), (host, uri.Port));
+
             Assert.False(StringHelper.TryNormalize("", out _, out _));
             Assert.False(StringHelper.TryNormalize("bad scheme://host", out _, out host));
             Assert.Null(host);
