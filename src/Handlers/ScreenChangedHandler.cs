@@ -28,23 +28,23 @@ namespace Plugin.App.Handlers
             _marketingService = marketingService;
             _dataService = dataService;
 
-            notificationService.NavigatingToPaymentScreen.Subscribe(NavigateHande).DisposeWith(_disposable);
+            notificationService.NavigatingToPaymentScreen.Subscribe(NavigateHandle).DisposeWith(_disposable);
         }
 
-        private void NavigateHande((IOrder order, Resto.Front.Api.Data.Organization.IPointOfSale pointOfSale, IOperationService operationService, IViewManager viewManager, INavigatingToPaymentScreenOperationContext context)args)
+        private void NavigateHandle((IOrder order, Resto.Front.Api.Data.Organization.IPointOfSale pointOfSale, IOperationService operationService, IViewManager viewManager, INavigatingToPaymentScreenOperationContext context)args)
         {
             try
             {
                 var marketingCampaign =  _marketingService.GetMarketingCampaign(args.order);
                 if (marketingCampaign != null)
                 {
-                    var availableCompaignIdsJson = JsonConvert.SerializeObject(marketingCampaign.Select(s => s.Id).ToArray());
-                    _dataService.SetOrderExternalData("MarketingCampaignExtData", availableCompaignIdsJson, args.order);
+                    var availableCampaignIdsJson = JsonConvert.SerializeObject(marketingCampaign.Select(s => s.Id).ToArray());
+                    _dataService.SetOrderExternalData("MarketingCampaignExtData", availableCampaignIdsJson, args.order);
                 }
             }
             catch (Exception ex)
             {
-                _logger.Error(ex, "[{class}.{method}]: {exMsg}", nameof(ScreenChangedHandler), nameof(NavigateHande), ex.Message);
+                _logger.Error(ex, "[{class}.{method}]: {exMsg}", nameof(ScreenChangedHandler), nameof(NavigateHandle), ex.Message);
             }
         }
 

@@ -23,19 +23,18 @@ namespace Plugin.App.Helpers
 
         public static string Generate(string prefix = "CPN")
         {
-            var rawValue = _generator.CreateId();
-            return prefix + "-" + ToBase32(rawValue);
+            return prefix + "-" + ToBase36(_generator.CreateId());
         }
 
-        private static string ToBase32(long value)
+        private static string ToBase36(long value)
         {
-            var b32String = "";
+            var base36String = "";
             while (value > 0L)
             {
-                b32String = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ"[(int)(value % 36L)] + b32String;
+                base36String = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ"[(int)(value % 36L)] + base36String;
                 value /= 36L;
             }
-            return b32String;
+            return base36String;
         }
 
     }

@@ -113,8 +113,8 @@ namespace Plugin.App.Processors
 
                 if (!string.IsNullOrWhiteSpace(value))
                 {
-                    var addOrderResult = value.ConvertTo<AddPositionResult>(default);
-                    _marketingService.RefundCoupon(addOrderResult.CouponNumber, order);
+                    var addPositionResult = value.ConvertTo<AddPositionResult>(default);
+                    _marketingService.RefundCoupon(addPositionResult.CouponNumber, order);
                 }
 
                 return result;
