@@ -60,7 +60,7 @@ public class ClientCouponService : IClientCouponService, IDisposable {
         _httpClient = factory(options);
     }
     private async Task<string> Auth(CancellationToken token = default) {
-        return await _appCache.GetOrAddAsync("service_token", async entity => {
+        return await _appCache.GetOrAddAsync("service_token", async entry => {
             try {
                 var request = new AuthRequest {
                                                   TerminalId = _configuration.TerminalId,
@@ -80,15 +80,15 @@ public class ClientCouponService : IClientCouponService, IDisposable {
                     }, token);
 
                 if (!response.IsSuccess) {
-                    entity.AbsoluteExpirationRelativeToNow = 50.Milliseconds();
+                    entry.AbsoluteExpirationRelativeToNow = 50.Milliseconds();
                     throw response.Exception;
                 }
                 
-                entity.AbsoluteExpirationRelativeToNow = response.Body.ExpiresIn.Seconds().Add(TimeSpan.FromMinutes(-20));
+                entry.AbsoluteExpirationRelativeToNow = response.Body.ExpiresIn.Seconds().Add(TimeSpan.FromMinutes(-20));
                 return response.Body.Token;
             } catch (Exception ex) {
                 _logger.Error(ex, "[{method}] Auth failed", nameof(Auth));
-                entity.AbsoluteExpirationRelativeToNow = 50.Milliseconds();
+                entry.AbsoluteExpirationRelativeToNow = 50.Milliseconds();
                 throw;
             }
         });
@@ -97,8 +97,7 @@ public class ClientCouponService : IClientCouponService, IDisposable {
     public async Task<Coupon> SendCoupon(CreateCouponRequest coupon, CancellationToken token = default) {
         try {
             coupon.IssuedTerminalId = _configuration.TerminalId;
-            var response = await SendCouponEvent(coupon, HttpMethod.Post, CouponPath, token);
-            return response;
+            return await SendCouponEvent(coupon, HttpMethod.Post, CouponPath, token);
         } catch (Exception ex) {
             throw ex;
         }

@@ -243,13 +243,13 @@ namespace Plugin.App.Services
 
                 // Collects the redeem SKUs of every active campaign on the coupon. An empty set is
                 // treated as not found.
-                var fitMarketingCampaign = _syncService.MarketingCampaigns
+                var redeemSkus = _syncService.MarketingCampaigns
                                                        .Where(x => coupon.Campaigns.Select(s => s.MarketingCampaignId).Contains(x.Id)
                                                                 && x.IsActive == true)
                                                        .SelectMany(s => s.RedeemPosition)
                                                        .ToList();
 
-                if(!fitMarketingCampaign.Any())
+                if(!redeemSkus.Any())
                     throw new EntityNotFoundException(coupon.Campaigns, typeof(MarketingCampaign));
 
                 var orderPositionList = order.GetPositionList()
@@ -260,7 +260,7 @@ namespace Plugin.App.Services
                 // SKUs. Example: with redeem SKUs 101 and 102 and order keys 101 and 305, the keys
                 // match on 101, so the update is sent with the order number and the stored
                 // entities.
-                if (orderPositionList.Any(fitMarketingCampaign.Contains))
+                if (orderPositionList.Any(redeemSkus.Contains))
                 {
                     _syncService.UpdateCoupon(coupon.Id, order.Number.ToString(), result.Entities);
                 }
@@ -384,7 +384,7 @@ namespace Plugin.App.Services
                 // all of them.
                 if (!redeemList.SelectMany(x=>x.PositionList).Any())
                 {
-                    var systemEarn = _syncService.MarketingCampaigns
+                    var unavailableSkus = _syncService.MarketingCampaigns
                                                  .Where(x => coupon.Campaigns.Select(s => s.MarketingCampaignId)
                                                                        .ToList()
                                                                        .Contains(x.Id)
@@ -393,7 +393,7 @@ namespace Plugin.App.Services
                                                  .ToList()
                                                  .Where(x => !redeemList.SelectMany(s => s.PositionList.Select(a => a.Sku)).Contains(x));
 
-                    _viewService.ShowErrorWindow($"Dishes with SKU `{string.Join(";", systemEarn)}` are not available in the outlet.");
+                    _viewService.ShowErrorWindow($"Dishes with SKU `{string.Join(";", unavailableSkus)}` are not available in the outlet.");
                     return false;
                 }
 
@@ -510,9 +510,9 @@ namespace Plugin.App.Services
                 marketingList.Add(marketingCampaign);
                 // Example: the order has A:3. The newer campaign X needs A:2 and fits, leaving
                 // A:1. The older campaign Y, which also needs A:2, then fails.
-                foreach (var v in marketingCampaign.TriggerPosition)
+                foreach (var trigger in marketingCampaign.TriggerPosition)
                 {
-                    orderPositionList[v.Key] -= v.Value;
+                    orderPositionList[trigger.Key] -= trigger.Value;
                 }
             }
 

@@ -329,7 +329,7 @@ namespace Plugin.App.Services
                 return null;
             }
 
-            var couponCode = new CreateCouponRequest()
+            var couponRequest = new CreateCouponRequest()
             {
                 Number = campaigns.Count > 1 ? CouponHelper.Generate("MCPN") : CouponHelper.Generate("CPN"),
                 IssuedOrderNumber = order.Number.ToString(),
@@ -343,9 +343,9 @@ namespace Plugin.App.Services
 
             try
             {
-                _logger.Debug("[{method}] Generate new coupon {@coupon} for marketing campaign {@m}", nameof(CreateCoupon), couponCode, campaigns.Select(s => s.Name).ToArray());
+                _logger.Debug("[{method}] Generate new coupon {@coupon} for marketing campaign {@m}", nameof(CreateCoupon), couponRequest, campaigns.Select(s => s.Name).ToArray());
                 coupon = _couponService
-                    .SendCoupon(couponCode)
+                    .SendCoupon(couponRequest)
                     .GetAwaiter()
                     .GetResult();
 
@@ -356,8 +356,8 @@ namespace Plugin.App.Services
             catch (Exception e)
             {
                 _logger.Error(e, e.Message);
-                _errorQueue.Enqueue(_db.Enqueue(couponCode, coupon?.Id ?? Guid.Empty, QueueType.Create));
-                return couponCode.Number;
+                _errorQueue.Enqueue(_db.Enqueue(couponRequest, coupon?.Id ?? Guid.Empty, QueueType.Create));
+                return couponRequest.Number;
             }
         }
 
@@ -438,12 +438,12 @@ namespace Plugin.App.Services
             try
             {
                 _logger.Debug("[{method}] Send update coupon {@coupon}", nameof(CreateCoupon), refundRequest);
-                var sync = _couponService
+                var refundedCoupon = _couponService
                     .RefundCoupon(coupon.Id, refundRequest)
                     .GetAwaiter()
                     .GetResult();
 
-                _couponsSourceCache.AddOrUpdate(sync);
+                _couponsSourceCache.AddOrUpdate(refundedCoupon);
             }
             catch (Exception e)
             {
@@ -496,9 +496,8 @@ namespace Plugin.App.Services
 
         private async Task UpdateCouponsFromService(CancellationToken cancellationToken = default)
         {
-            var ts = 30.Seconds();
             await Policy.Handle<Exception>()
-                .WaitAndRetryForeverAsync(_ => ts,
+                .WaitAndRetryForeverAsync(_ => 30.Seconds(),
                     (ex, count, t) =>
                     {
                         _logger.Warning(ex,
@@ -612,8 +611,7 @@ namespace Plugin.App.Services
 
                 if (@event.BasicProperties.Type == "SyncExternalCommandMarketingCampaignResponse")
                 {
-                    var @t = JsonConvert.DeserializeObject<SyncExternalCommand<MarketingCampaign>>(message);
-                    MarketingCampaignHandler(@t);
+                    MarketingCampaignHandler(JsonConvert.DeserializeObject<SyncExternalCommand<MarketingCampaign>>(message));
                 }
 
                 if (@event.BasicProperties.Type == "SyncExternalCommandCouponV2")

@@ -30,32 +30,32 @@ public class ViewService : IViewService
 
     public string ShowScanWindow()
     {
-        Exception? exceptionHandler = null;
-        Action<Exception> onError = ex => exceptionHandler = ex;
+        Exception? exception = null;
+        Action<Exception> onError = ex => exception = ex;
         string? returnScanValue = null;
-        Action<string> setScanValue1 = message => returnScanValue = message;
+        Action<string> setScanValue = message => returnScanValue = message;
 
-        var re = new NamedParameter[]
+        var requestParameters = new NamedParameter[]
         {
             new("onError", onError),
         };
-        _dialogService.ShowDialog<ScanRequestHandlingViewModel>(re);
+        _dialogService.ShowDialog<ScanRequestHandlingViewModel>(requestParameters);
 
-        if (exceptionHandler is not null)
+        if (exception is not null)
         {
-            throw exceptionHandler;
+            throw exception;
         }
 
         NamedParameter[] viewParameters =
         {
             new("onError", onError),
-            new("scanValue", setScanValue1)
+            new("scanValue", setScanValue)
         };
         _dialogService.ShowDialog<ScanHandlingViewModel>(viewParameters);
 
-        if (exceptionHandler is not null)
+        if (exception is not null)
         {
-            throw exceptionHandler;
+            throw exception;
         }
 
         return returnScanValue;
@@ -64,15 +64,15 @@ public class ViewService : IViewService
     public AddPositionResult ShowAddPositionWindow(IOperationService operationService, IOrder order, ICredentials credentials,
         ICollection<CouponDetail> details, Plugin.App.Models.Client.Coupon coupon)
     {
-        Exception? exceptionHandler = null;
-        AddPositionResult entities = new();
-        Action<AddPositionResult> setEntities = (r) => { entities = r; };
-        Action<Exception> setException = (ex) => { exceptionHandler = ex; };
+        Exception? exception = null;
+        AddPositionResult result = new();
+        Action<AddPositionResult> setResult = (r) => { result = r; };
+        Action<Exception> setException = (ex) => { exception = ex; };
 
         AddedProductAggregate aggregate = new()
         {
             CouponDetailList = details,
-            Result = setEntities,
+            Result = setResult,
             OnError = setException,
             Order = order,
             Coupon = coupon
@@ -85,12 +85,12 @@ public class ViewService : IViewService
         };
         _dialogService.ShowDialog<AddedProductToOrderViewModel>(viewParameters);
 
-        if (exceptionHandler is not null)
+        if (exception is not null)
         {
-            throw exceptionHandler;
+            throw exception;
         }
 
-        return entities;
+        return result;
     }
 
     public void ShowConfigurationWindow()
