@@ -128,10 +128,10 @@ namespace Plugin.App.Wpf.ViewModels
             {
                 foreach (var position in positions)
                 {
-                    var product = _order.Find(position.Id);
-                    if (product != null)
+                    var orderItem = _order.Find(position.Id);
+                    if (orderItem != null)
                     {
-                        session.DeleteOrderItem(_order, product);
+                        session.DeleteOrderItem(_order, orderItem);
                     }
                 }
 
